@@ -111,7 +111,7 @@ namespace ConsoleApplication1
 
         static string GetExePath()
         {
-            string codeBase = Assembly.GetExecutingAssembly().GetName().CodeBase;
+            string codeBase = new Uri(Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath;
             string codeDir = Path.GetDirectoryName(codeBase);
             string codeDir2 = codeDir.StartsWith("file:\\")?codeDir.Substring(6):codeDir;
             return codeDir2;

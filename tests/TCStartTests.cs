@@ -1,0 +1,45 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using Xunit;
+
+// Starts the built TCStart.exe under mono in a folder of its own, with stubs/ on PATH.
+public class TCStartTests : IDisposable
+{
+    static readonly string Root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../.."));
+    readonly string folder = Directory.CreateTempSubdirectory("tcstart").FullName;
+
+    public TCStartTests()
+    {
+        foreach (string name in new[] { "TCStart.exe", "main.jar" })
+            File.Copy(Path.Combine(Root, "src/bin/Debug/net48", name), Path.Combine(folder, name));
+    }
+
+    public void Dispose() => Directory.Delete(folder, true);
+
+    string Run(params string[] args)
+    {
+        ProcessStartInfo info = new ProcessStartInfo("mono", args) { WorkingDirectory = folder, RedirectStandardOutput = true, RedirectStandardError = true };
+        info.ArgumentList.Insert(0, Path.Combine(folder, "TCStart.exe"));
+        info.Environment["PATH"] = Path.Combine(Root, "stubs") + ":" + info.Environment["PATH"];
+        info.Environment["MONO_IOMAP"] = "all";
+        using Process process = Process.Start(info);
+        var error = process.StandardError.ReadToEndAsync();
+        // Reading to the end waits for main.jar too, since it writes to the same pipe.
+        return process.StandardOutput.ReadToEnd() + error.Result;
+    }
+
+    [Fact]
+    public void StartsMainJarWithQuotesAndPercentStripped()
+    {
+        Assert.Contains("main.jar: arguments = abc\n", Run("a%b\"c"));
+    }
+
+    [Fact]
+    public void NoArgumentStartsNothing()
+    {
+        string output = Run();
+        Assert.Contains("missing function code", output);
+        Assert.DoesNotContain("main.jar", output);
+    }
+}
