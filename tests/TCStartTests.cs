@@ -11,7 +11,7 @@ public class TCStartTests : IDisposable
 
     public TCStartTests()
     {
-        foreach (string name in new[] { "TCStart.exe", "main.jar" })
+        foreach (string name in new[] { "TCStart.exe", "TCStartAdmin.exe", "main.jar" })
             File.Copy(Path.Combine(Root, "src/bin/Debug/net48", name), Path.Combine(folder, name));
     }
 
@@ -41,5 +41,24 @@ public class TCStartTests : IDisposable
         string output = Run();
         Assert.Contains("missing function code", output);
         Assert.DoesNotContain("main.jar", output);
+    }
+
+    [Fact]
+    public void AdminStartsThroughTCStartAdmin()
+    {
+        string output = Run("F1", "admin");
+        Assert.Contains("TCStartAdmin.exe\" \"F1\"", output);
+        Assert.Contains("executing java", output);
+        Assert.DoesNotContain("Retry...", output);
+        Assert.Contains("main.jar: arguments = F1\n", output);
+    }
+
+    [Fact]
+    public void AdminFailureRetriesDirectly()
+    {
+        File.Delete(Path.Combine(folder, "TCStartAdmin.exe"));
+        string output = Run("F1", "admin");
+        Assert.Contains("Retry...", output);
+        Assert.Contains("main.jar: arguments = F1\n", output);
     }
 }
