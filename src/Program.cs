@@ -133,7 +133,7 @@ namespace ConsoleApplication1
                 else
                 {
                     string javaHome = Encoding.UTF8.GetString(javaHomeBytes).Trim();
-                    string javaEmpty = javaHome + "\\bin\\";
+                    string javaEmpty = Path.Combine(javaHome, "bin") + Path.DirectorySeparatorChar;
                     if (!Directory.Exists(javaEmpty))
                         return "";
                     return javaEmpty;

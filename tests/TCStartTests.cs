@@ -61,4 +61,31 @@ public class TCStartTests : IDisposable
         Assert.Contains("Retry...", output);
         Assert.Contains("main.jar: arguments = F1\n", output);
     }
+
+    void WriteJavaHome(string home)
+    {
+        Directory.CreateDirectory(Path.Combine(folder, "conf"));
+        File.WriteAllText(Path.Combine(folder, "conf/javahome.conf"), home);
+    }
+
+    [Fact]
+    public void StartsJavaFromTheJavaHomeBinFolder()
+    {
+        string java = Path.Combine(folder, "jdk/bin/java");
+        Directory.CreateDirectory(Path.GetDirectoryName(java));
+        File.WriteAllText(java, "#!/bin/sh\ntouch \"$0.ran\"\nexec java \"$@\"\n");
+        File.SetUnixFileMode(java, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        WriteJavaHome(Path.Combine(folder, "jdk"));
+        Assert.Contains("main.jar: arguments = F1\n", Run("F1"));
+        Assert.True(File.Exists(java + ".ran"));
+    }
+
+    [Fact]
+    public void JavaHomeWithoutBinFolderFallsBackToPath()
+    {
+        WriteJavaHome(folder);
+        string output = Run("F1");
+        Assert.Contains("WorkingDirectory = \n", output);
+        Assert.Contains("main.jar: arguments = F1\n", output);
+    }
 }
