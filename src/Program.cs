@@ -112,9 +112,7 @@ namespace ConsoleApplication1
         static string GetExePath()
         {
             string codeBase = new Uri(Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath;
-            string codeDir = Path.GetDirectoryName(codeBase);
-            string codeDir2 = codeDir.StartsWith("file:\\")?codeDir.Substring(6):codeDir;
-            return codeDir2;
+            return Path.GetDirectoryName(codeBase);
         }
 
         /// <summary>
