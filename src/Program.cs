@@ -166,7 +166,7 @@ namespace ConsoleApplication1
                 line = now + " " + "TCStart: " + line;
                 Console.WriteLine(line);
                 Directory.CreateDirectory(@"C:\Windows\temp");
-                System.IO.File.AppendAllText(@"C:\\Windows\\temp\\TCStart.log", line + Environment.NewLine);
+                File.AppendAllText(@"C:\Windows\temp\TCStart.log", line + Environment.NewLine);
             }
             catch (Exception)
             { }
