@@ -131,10 +131,10 @@ namespace ConsoleApplication1
                 else
                 {
                     string javaHome = Encoding.UTF8.GetString(javaHomeBytes).Trim();
-                    string javaEmpty = Path.Combine(javaHome, "bin") + Path.DirectorySeparatorChar;
-                    if (!Directory.Exists(javaEmpty))
+                    string javaBin = Path.Combine(javaHome, "bin") + Path.DirectorySeparatorChar;
+                    if (!Directory.Exists(javaBin))
                         return "";
-                    return javaEmpty;
+                    return javaBin;
                 }
             }
             catch (Exception xx)
