@@ -111,8 +111,8 @@ namespace ConsoleApplication1
 
         static string GetExePath()
         {
-            string codeBase = new Uri(Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath;
-            return Path.GetDirectoryName(codeBase);
+            string exeFile = new Uri(Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath;
+            return Path.GetDirectoryName(exeFile);
         }
 
         /// <summary>
